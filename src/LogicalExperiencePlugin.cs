@@ -180,7 +180,7 @@ namespace LogicalExperience
             PatchOne(typeof(Character), "Damage", "Character_Damage_Track");
             PatchOne(typeof(Character), "Damage", "Character_Damage_Backstab");
             PatchOne(typeof(Character), "OnDeath", "Character_OnDeath");
-            PatchOne(typeof(Projectile), "OnHit", "Projectile_OnHit");
+            PatchOne(typeof(Projectile), "OnHit", "Projectile_OnHit_Embers");
         }
 
         private void OnDestroy()
