@@ -49,7 +49,6 @@ namespace Example
             {
                 case "equip":
                     var item = new ItemDrop.ItemData { m_dropPrefab = new GameObject(a[1]) };
-                    item.m_shared.m_name = "$item_" + a[1].ToLowerInvariant();
                     item.m_shared.m_skillType = SkillType(a[2]);
                     item.m_shared.m_toolTier = a.Length > 3 ? int.Parse(a[3]) : 0;
                     Player.m_rightItem = item;
