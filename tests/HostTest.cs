@@ -40,7 +40,7 @@ namespace LogicalExperience.Tests
         {
             Skills.Skill skill = Host.Skill(skillType);
             float total = skill.m_accumulator;
-            for (int level = 0; level < skill.m_level; level++) total += MathF.Pow(level + 1, 1.5f) / 2f + 0.5f;
+            for (int level = 0; level < skill.m_level; level++) total += new Skills.Skill { m_level = level }.GetNextLevelRequirement();
             return total;
         }
 
