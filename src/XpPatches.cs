@@ -804,20 +804,21 @@ namespace LogicalExperience
             // Water hits never record an ignition.
             if (__instance == null || collider == null || water) return;
             Player player = null;
+            object owner = null;
             try
             {
                 FieldInfo ownerField = AccessTools.Field(typeof(Projectile), "m_owner");
                 if (ownerField != null)
                 {
-                    object owner = ownerField.GetValue(__instance);
+                    owner = ownerField.GetValue(__instance);
                     if (owner is Player pl) player = pl;
                     else if (owner is Character ch) player = ch as Player;
                 }
             }
             catch { }
             // If the projectile owner cannot be read, the local player is credited, but only while
-            // holding a Staff of Embers.
-            if (player == null)
+            // holding a Staff of Embers. A projectile owned by a creature credits nobody.
+            if (player == null && owner == null)
             {
                 try
                 {
@@ -999,9 +1000,9 @@ namespace LogicalExperience
             if (Time.time - _lastMineBonusTime < 0.05f) return;
             Character attacker = hit.GetAttacker();
             Player player = attacker as Player;
-            // Hits without a Player attacker fall back to the local player, who still must hold a
-            // pickaxe.
-            if (player == null)
+            // Hits without an attacker fall back to the local player, who still must hold a
+            // pickaxe. A creature's hit credits nobody.
+            if (player == null && attacker == null)
             {
                 try { player = Player.m_localPlayer; } catch { }
             }
