@@ -24,10 +24,6 @@ namespace LogicalExperience
         /// factor of 1 becomes 10.
         /// </summary>
         private const float DodgeXpMult = 10f;
-        /// <summary>
-        /// BlockXpMult is also the exponent of every fallback level requirement in this class, so
-        /// changing it also changes that curve.
-        /// </summary>
         private const float BlockXpMult = 1.5f;
         private const float CrossbowXpMult = 2f;
         private const float CrossbowReloadXp = 1f; // flat XP per crossbow reload
@@ -47,6 +43,9 @@ namespace LogicalExperience
 
         // Kill bonus: extra XP on top of the base live-target grant, per victim level vs. the player.
         private const float KillBonusMultiplier = 1f;   // 0 disables; scales the whole bonus
+
+        // Exponent of the fallback level requirement, (level+1)^1.5 / 2 + 0.5.
+        private const float LevelRequirementExponent = 1.5f;
 
         // Mid-flight RaiseSkill factor from the Prefix (balanced XP can return 0). Used by the Postfix to align the HUD.
         private static float _raiseFactorFinal;
@@ -131,10 +130,10 @@ namespace LogicalExperience
             {
                 // Fallback requirement is (level+1)^1.5 / 2 + 0.5. For example, level 5 gives
                 // 6^1.5 = 14.70, then 7.35 + 0.5 = 7.85.
-                try { currentReq = (float)nextReq.Invoke(skill, null); } catch { currentReq = Mathf.Pow(oldLevel + 1f, BlockXpMult) / 2f + 0.5f; }
+                try { currentReq = (float)nextReq.Invoke(skill, null); } catch { currentReq = Mathf.Pow(oldLevel + 1f, LevelRequirementExponent) / 2f + 0.5f; }
             }
             else
-                currentReq = Mathf.Pow(oldLevel + 1f, BlockXpMult) / 2f + 0.5f;
+                currentReq = Mathf.Pow(oldLevel + 1f, LevelRequirementExponent) / 2f + 0.5f;
 
             // Native RaiseSkill (unscaled; see _internalAward).
             player.RaiseSkill(skillType, amount);
@@ -174,9 +173,9 @@ namespace LogicalExperience
             float req;
             if (nextReq != null)
             {
-                try { req = (float)nextReq.Invoke(skill, null); } catch { req = Mathf.Pow(level + 1f, BlockXpMult) / 2f + 0.5f; }
+                try { req = (float)nextReq.Invoke(skill, null); } catch { req = Mathf.Pow(level + 1f, LevelRequirementExponent) / 2f + 0.5f; }
             }
-            else req = Mathf.Pow(level + 1f, BlockXpMult) / 2f + 0.5f;
+            else req = Mathf.Pow(level + 1f, LevelRequirementExponent) / 2f + 0.5f;
             return req;
         }
 
@@ -333,7 +332,7 @@ namespace LogicalExperience
                 float overflow = accBefore + amount;
                 for (float lvl = _levelBeforeRaise; lvl < oldLevel; lvl++)
                 {
-                    float needed = Mathf.Pow(lvl + 1f, BlockXpMult) / 2f + 0.5f;
+                    float needed = Mathf.Pow(lvl + 1f, LevelRequirementExponent) / 2f + 0.5f;
                     overflow -= needed;
                 }
 
@@ -343,7 +342,7 @@ namespace LogicalExperience
                 // loop at 100 passes.
                 while (newLevel < 100f && overflow > 0f && guard++ < 100)
                 {
-                    float need = Mathf.Pow(newLevel + 1f, BlockXpMult) / 2f + 0.5f;
+                    float need = Mathf.Pow(newLevel + 1f, LevelRequirementExponent) / 2f + 0.5f;
                     if (overflow < need) break;
                     overflow -= need;
                     newLevel++;
@@ -412,9 +411,9 @@ namespace LogicalExperience
                     float req = 0f;
                     if (nextReq != null)
                     {
-                        try { req = (float)nextReq.Invoke(skill, null); } catch { req = Mathf.Pow(level + 1f, BlockXpMult) / 2f + 0.5f; }
+                        try { req = (float)nextReq.Invoke(skill, null); } catch { req = Mathf.Pow(level + 1f, LevelRequirementExponent) / 2f + 0.5f; }
                     }
-                    else req = Mathf.Pow(level + 1f, BlockXpMult) / 2f + 0.5f;
+                    else req = Mathf.Pow(level + 1f, LevelRequirementExponent) / 2f + 0.5f;
                     // Example output: "  [2.15/9.76]  Lv 6". Missing fields read as 0.
                     progress = $"  [{acc:F2}/{req:F2}]  Lv {(int)level}";
                 }
