@@ -73,19 +73,19 @@ namespace LogicalExperience
             if (string.IsNullOrEmpty(treePrefabName)) return 0f;
             // Longest key match wins.
             float xp = 0f;
-            int bestSymbolLen = -1;
+            int bestKeyLen = -1;
             foreach (var kv in TreeXp)
             {
                 // The strict > means that, between keys of equal length, the one met first is
                 // kept. Example: a name containing both "Oak" and "Ancient" takes Ancient's 2,
                 // since 7 letters beat 3.
-                if (treePrefabName.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0 && kv.Key.Length > bestSymbolLen)
+                if (treePrefabName.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0 && kv.Key.Length > bestKeyLen)
                 {
-                    bestSymbolLen = kv.Key.Length;
+                    bestKeyLen = kv.Key.Length;
                     xp = kv.Value;
                 }
             }
-            return bestSymbolLen >= 0 ? xp : 0f;
+            return bestKeyLen >= 0 ? xp : 0f;
         }
 
         public static float GetFishRarity(string fishName)

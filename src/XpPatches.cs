@@ -1078,8 +1078,8 @@ namespace LogicalExperience
             else
             {
                 if (!LogicalExperiencePlugin.IsEnabled(LogicalExperiencePlugin.ToggleCrafting)) return;
-                float multiplier = GetCraftingStationBonus(stationKey);
-                if (multiplier > 0.01f) Award(player, Skills.SkillType.Crafting, multiplier, $"craft station +{multiplier:F0}");
+                float bonus = GetCraftingStationBonus(stationKey);
+                if (bonus > 0.01f) Award(player, Skills.SkillType.Crafting, bonus, $"craft station +{bonus:F0}");
             }
         }
 
