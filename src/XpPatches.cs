@@ -150,7 +150,7 @@ namespace LogicalExperience
             // Overflow may end up negative; it is floored at 0 below.
             for (float lvl = oldLevel + 1f; lvl < newLevel && overflow > 0f; lvl++)
             {
-                float needed = SetSkillLevelAndReset(lvl, ref accField, ref levelField, ref skill, ref nextReq);
+                float needed = SetSkillLevelAndReset(lvl, accField, levelField, skill, nextReq);
                 overflow -= needed;
             }
 
@@ -165,8 +165,8 @@ namespace LogicalExperience
         /// Writes the level before reading the requirement, so the value returned is the cost of
         /// leaving that level. The accumulator is zeroed as a side effect.
         /// </summary>
-        private static float SetSkillLevelAndReset(float level, ref FieldInfo accField, ref FieldInfo levelField,
-            ref Skills.Skill skill, ref MethodInfo nextReq)
+        private static float SetSkillLevelAndReset(float level, FieldInfo accField, FieldInfo levelField,
+            Skills.Skill skill, MethodInfo nextReq)
         {
             levelField.SetValue(skill, level);
             accField.SetValue(skill, 0f);
@@ -811,7 +811,6 @@ namespace LogicalExperience
                 {
                     owner = ownerField.GetValue(__instance);
                     if (owner is Player pl) player = pl;
-                    else if (owner is Character ch) player = ch as Player;
                 }
             }
             catch { }
@@ -1197,8 +1196,7 @@ namespace LogicalExperience
             // The rarity value is granted directly as XP. A value of 0 or less is dropped inside
             // Award.
             float rarity = XpData.GetFishRarity(itemId);
-            float bonus = rarity;
-            Award(player, Skills.SkillType.Fishing, bonus, $"fish {itemId} rarity={rarity:F2}");
+            Award(player, Skills.SkillType.Fishing, rarity, $"fish {itemId} rarity={rarity:F2}");
         }
 
         // ------------------------------------------------------------------
